@@ -1,0 +1,28 @@
+// Starts the game stand-in with the plug-in: `dotnet run --project example [game folder]`.
+// Commands are typed one a line and run between frames; the end of input quits.
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using Example;
+
+string folder = args.Length > 0 ? args[0] : "game";
+using var host = new GameHost(folder);
+host.Load();
+Console.WriteLine("Commands: options, toggle N, press N, lang en|ru, run [dlc], menu, buy MASTER, screen, quit");
+
+var typed = new BlockingCollection<string>();
+new Thread(() =>
+{
+    string line;
+    while ((line = Console.In.ReadLine()) != null) typed.Add(line);
+    typed.CompleteAdding();
+}) { IsBackground = true }.Start();
+
+while (true)
+{
+    host.Frame();
+    while (typed.TryTake(out string line))
+        if (!host.Execute(line)) return;
+    if (typed.IsCompleted) { host.Execute("quit"); return; }
+    Thread.Sleep(50);
+}
