@@ -9,10 +9,12 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using BepInEx;
+using BepInEx.Configuration;
 using RiskOfOptions;
 using RiskOfOptions.Options;
 using RoR2;
 using RoR2.ExpansionManagement;
+using Twitch;
 using TwitchDrones;
 using UnityEngine;
 
@@ -21,15 +23,17 @@ namespace Example
     public sealed class GameHost : IDisposable
     {
         public readonly string GameFolder;
+        public readonly TwitchServer Twitch;
         private readonly TextWriter console = Console.Out;
         private readonly StringBuilder output = new StringBuilder();
         private readonly Stopwatch clock = Stopwatch.StartNew();
         private TwitchDronesPlugin plugin;
         private CharacterMaster player;
 
-        public GameHost(string gameFolder)
+        public GameHost(string gameFolder, TwitchServer twitch)
         {
             GameFolder = Path.GetFullPath(gameFolder);
+            Twitch = twitch;
             Console.SetOut(TextWriter.Synchronized(new Tee(console, output)));
             // The stand-ins keep static state: each host starts from a game that has just opened.
             ModSettingsManager.options.Clear();
@@ -52,6 +56,12 @@ namespace Example
             Application.persistentDataPath = Path.Combine(GameFolder, "persistent");
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Application.persistentDataPath);
+            // The plug-in talks to the Twitch stand-in, with its app's client id unless the cfg has one.
+            var cfg = new ConfigFile(Path.Combine(Paths.ConfigPath, "com.user.twitchdrones.cfg"));
+            cfg.Bind("Twitch", "ClientId", Twitch.ClientId, "");
+            cfg.Bind("Twitch", "AuthUrl", "", "").Value = Twitch.AuthUrl;
+            cfg.Bind("Twitch", "ApiUrl", "", "").Value = Twitch.ApiUrl;
+            cfg.Bind("Twitch", "EventSubUrl", "", "").Value = Twitch.EventSubUrl;
             plugin = new GameObject("BepInEx_Manager").AddComponent<TwitchDronesPlugin>();
             Call("Awake");
             RoR2Application.onLoad?.Invoke();
@@ -120,6 +130,25 @@ namespace Example
                     break;
                 case "screen":
                     PrintScreen();
+                    break;
+                case "approve":
+                    Console.WriteLine(Twitch.Approve() ? "the streamer approved the code" : "no code is pending");
+                    break;
+                case "channel":
+                    foreach (var r in Twitch.Rewards)
+                        Console.WriteLine("reward \"" + r.Title + "\" cost " + r.Cost + (r.Paused ? " paused" : " active"));
+                    break;
+                case "expire":
+                    Twitch.ExpireTokens();
+                    Console.WriteLine("the access tokens have expired");
+                    break;
+                case "revoke":
+                    Twitch.Revoke();
+                    Console.WriteLine("the streamer disconnected the app");
+                    break;
+                case "reconnect":
+                    Twitch.Reconnect();
+                    Console.WriteLine("Twitch asked the sessions to reconnect");
                     break;
                 case "quit":
                     Call("OnApplicationQuit");

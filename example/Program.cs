@@ -4,11 +4,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using Example;
+using Twitch;
 
 string folder = args.Length > 0 ? args[0] : "game";
-using var host = new GameHost(folder);
+// The Twitch stand-in with the app this copy of the mod is registered as, and the streamer's account.
+using var twitch = new TwitchServer("tdstandin0app0client0id000001", "100200300", "streamer", "Streamer");
+using var host = new GameHost(folder, twitch);
 host.Load();
-Console.WriteLine("Commands: options, toggle N, press N, lang en|ru, run [dlc], menu, buy MASTER, screen, quit");
+Console.WriteLine("Commands: options, toggle N, press N, lang en|ru, run [dlc], menu, buy MASTER, screen, quit;\n" +
+                  "Twitch: approve, channel, expire, revoke, reconnect");
 
 var typed = new BlockingCollection<string>();
 new Thread(() =>

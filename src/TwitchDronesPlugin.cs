@@ -35,6 +35,9 @@ namespace TwitchDrones
         /// </summary>
         private const string Scopes = "channel:read:redemptions channel:manage:redemptions user:read:chat moderator:read:chatters";
         private string clientId;
+        private string authUrl;     // адрес сервера авторизации Twitch
+        private string apiUrl;      // адрес Twitch API (Helix)
+        private string eventSubUrl; // адрес Twitch EventSub (WebSocket)
         private string randomExclude;
         private string broadcasterId;
         private bool rewardsEnsured;
@@ -83,6 +86,12 @@ namespace TwitchDrones
             clientId = Config.Bind("Twitch", "ClientId", DefaultClientId,
                 T("Client ID приложения с dev.twitch.tv",
                   "Client ID of your app from dev.twitch.tv")).Value.Trim();
+            authUrl = Config.Bind("Twitch", "AuthUrl", authUrl + "",
+                T("Адрес сервера авторизации Twitch", "Address of the Twitch authorization server")).Value.Trim();
+            apiUrl = Config.Bind("Twitch", "ApiUrl", apiUrl + "",
+                T("Адрес Twitch API (Helix)", "Address of the Twitch API (Helix)")).Value.Trim();
+            eventSubUrl = Config.Bind("Twitch", "EventSubUrl", "wss://eventsub.wss.twitch.tv/ws",
+                T("Адрес Twitch EventSub (WebSocket)", "Address of Twitch EventSub (WebSocket)")).Value.Trim();
             enabledEntry = Config.Bind("Twitch",
                 T("Включить интеграцию с Twitch", "Enable Twitch integration"), false,
                 T("Включено: мод создаёт награды на канале и слушает покупки. Выключено: награды удаляются с канала.",
@@ -807,7 +816,7 @@ namespace TwitchDrones
             // first=1000 takes a single page of up to 1000 chatters, and no further pages are
             // requested. The broadcaster is both channel and moderator, which needs the
             // moderator:read:chatters scope.
-            string resp = HttpRequest("GET", "https://api.twitch.tv/helix/chat/chatters?broadcaster_id=" + broadcasterId + "&moderator_id=" + broadcasterId + "&first=1000", null);
+            string resp = HttpRequest("GET", apiUrl + "/chat/chatters?broadcaster_id=" + broadcasterId + "&moderator_id=" + broadcasterId + "&first=1000", null);
             var excluded = new HashSet<string>();
             foreach (var piece in chatterExclude.Split(','))
             {
@@ -910,7 +919,7 @@ namespace TwitchDrones
             try
             {
                 int status;
-                string resp = PostForm("https://id.twitch.tv/oauth2/device",
+                string resp = PostForm(authUrl + "/device",
                     "client_id=" + Uri.EscapeDataString(clientId) + "&scopes=" + Uri.EscapeDataString(Scopes), out status);
                 if (status != 200)
                 {
@@ -937,7 +946,7 @@ namespace TwitchDrones
                     // Polling must respect the interval. Each slow_down reply adds 5 s, so for
                     // example 5 s becomes 10 s and then 15 s.
                     await Task.Delay(interval * 1000);
-                    string tokenResp = PostForm("https://id.twitch.tv/oauth2/token",
+                    string tokenResp = PostForm(authUrl + "/token",
                         "client_id=" + Uri.EscapeDataString(clientId) +
                         "&scopes=" + Uri.EscapeDataString(Scopes) +
                         "&device_code=" + Uri.EscapeDataString(deviceCode) +
@@ -1002,7 +1011,7 @@ namespace TwitchDrones
         {
             try
             {
-                var req = (HttpWebRequest)WebRequest.Create("https://id.twitch.tv/oauth2/validate");
+                var req = (HttpWebRequest)WebRequest.Create(authUrl + "/validate");
                 req.Timeout = 10000;
                 req.Headers.Add("Authorization", "OAuth " + accessToken);
                 using (var resp = (HttpWebResponse)req.GetResponse())
@@ -1027,7 +1036,7 @@ namespace TwitchDrones
         private bool RefreshAccessToken()
         {
             int status;
-            string resp = PostForm("https://id.twitch.tv/oauth2/token",
+            string resp = PostForm(authUrl + "/token",
                 "client_id=" + Uri.EscapeDataString(clientId) +
                 "&grant_type=refresh_token" +
                 "&refresh_token=" + Uri.EscapeDataString(refreshToken), out status);
@@ -1081,7 +1090,7 @@ namespace TwitchDrones
         {
             using (var ws = new ClientWebSocket())
             {
-                await ws.ConnectAsync(new Uri("wss://eventsub.wss.twitch.tv/ws"), ct);
+                await ws.ConnectAsync(new Uri(eventSubUrl), ct);
                 Logger.LogInfo(T("Соединение с Twitch EventSub установлено", "Connected to Twitch EventSub"));
                 var buffer = new byte[8192];
                 while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
@@ -1199,14 +1208,14 @@ namespace TwitchDrones
                           "\"transport\":{\"method\":\"websocket\",\"session_id\":\"" + sessionId + "\"}}";
             // A failure here is not caught locally. It ends ListenAsync through RunAsync's catch,
             // which retries after 15 s, whereas a chat subscription failure below is only logged.
-            HttpRequest("POST", "https://api.twitch.tv/helix/eventsub/subscriptions", body);
+            HttpRequest("POST", apiUrl + "/eventsub/subscriptions", body);
             Logger.LogInfo(T("Подписка на награды оформлена, жду покупки...", "Subscribed to redemptions, waiting for purchases..."));
             try
             {
                 string chatBody = "{\"type\":\"channel.chat.message\",\"version\":\"1\"," +
                               "\"condition\":{\"broadcaster_user_id\":\"" + broadcasterId + "\",\"user_id\":\"" + broadcasterId + "\"}," +
                               "\"transport\":{\"method\":\"websocket\",\"session_id\":\"" + sessionId + "\"}}";
-                HttpRequest("POST", "https://api.twitch.tv/helix/eventsub/subscriptions", chatBody);
+                HttpRequest("POST", apiUrl + "/eventsub/subscriptions", chatBody);
                 Logger.LogInfo(T("Подписка на сообщения чата оформлена", "Subscribed to chat messages"));
             }
             catch (Exception e)
@@ -1239,7 +1248,7 @@ namespace TwitchDrones
             Dictionary<string, string> existing;
             try
             {
-                list = HttpRequest("GET", "https://api.twitch.tv/helix/channel_points/custom_rewards?broadcaster_id=" + broadcasterId, null);
+                list = HttpRequest("GET", apiUrl + "/channel_points/custom_rewards?broadcaster_id=" + broadcasterId, null);
             }
             catch (Exception e)
             {
@@ -1263,7 +1272,7 @@ namespace TwitchDrones
                         continue;
                     }
                     string body = "{\"title\":\"" + JsonEscape(r.Name) + "\",\"cost\":" + r.Cost + "}";
-                    string resp = HttpRequest("POST", "https://api.twitch.tv/helix/channel_points/custom_rewards?broadcaster_id=" + broadcasterId, body);
+                    string resp = HttpRequest("POST", apiUrl + "/channel_points/custom_rewards?broadcaster_id=" + broadcasterId, body);
                     var idMatch = Regex.Match(resp, "\"id\"\\s*:\\s*\"([0-9a-fA-F\\-]{36})\"");
                     if (idMatch.Success) rewardIds[r.Name] = idMatch.Groups[1].Value;
                     Logger.LogInfo(T("Награда '", "Reward '") + r.Name + T("' создана на твоём канале", "' created on your channel"));
@@ -1331,7 +1340,7 @@ namespace TwitchDrones
             {
                 try
                 {
-                    HttpRequest("PATCH", "https://api.twitch.tv/helix/channel_points/custom_rewards?broadcaster_id=" + broadcasterId + "&id=" + id,
+                    HttpRequest("PATCH", apiUrl + "/channel_points/custom_rewards?broadcaster_id=" + broadcasterId + "&id=" + id,
                         "{\"is_paused\":" + (paused ? "true" : "false") + "}");
                 }
                 catch (Exception e)
@@ -1355,7 +1364,7 @@ namespace TwitchDrones
                 try
                 {
                     HttpRequest("PATCH",
-                        "https://api.twitch.tv/helix/channel_points/custom_rewards/redemptions?id=" + redemptionId +
+                        apiUrl + "/channel_points/custom_rewards/redemptions?id=" + redemptionId +
                         "&broadcaster_id=" + broadcasterId + "&reward_id=" + rewardId,
                         "{\"status\":\"" + status + "\"}");
                 }
@@ -1373,7 +1382,7 @@ namespace TwitchDrones
             {
                 if (!EnsureToken()) return;
                 if (broadcasterId == null) broadcasterId = GetBroadcasterId();
-                string list = HttpRequest("GET", "https://api.twitch.tv/helix/channel_points/custom_rewards?broadcaster_id=" + broadcasterId, null);
+                string list = HttpRequest("GET", apiUrl + "/channel_points/custom_rewards?broadcaster_id=" + broadcasterId, null);
                 int removed = 0;
                 foreach (Match m in Regex.Matches(list, "\"id\"\\s*:\\s*\"([0-9a-fA-F\\-]{36})\"[\\s\\S]*?\"title\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\""))
                 {
@@ -1385,7 +1394,7 @@ namespace TwitchDrones
                     if (FindReward(title) == null) continue; // не наша награда, не трогаем
                     try
                     {
-                        HttpRequest("DELETE", "https://api.twitch.tv/helix/channel_points/custom_rewards?broadcaster_id=" + broadcasterId + "&id=" + id, null);
+                        HttpRequest("DELETE", apiUrl + "/channel_points/custom_rewards?broadcaster_id=" + broadcasterId + "&id=" + id, null);
                         removed++;
                     }
                     catch (Exception e)
@@ -1438,7 +1447,7 @@ namespace TwitchDrones
         // id канала владельца токена (на аккаунте)
         private string GetBroadcasterId()
         {
-            string resp = HttpRequest("GET", "https://api.twitch.tv/helix/users", null);
+            string resp = HttpRequest("GET", apiUrl + "/users", null);
             // The first numeric id in the /users response is taken. Without a login parameter
             // Helix returns the token's own user.
             Match m = Regex.Match(resp, "\"id\"\\s*:\\s*\"(\\d+)\"");

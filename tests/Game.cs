@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Example;
+using Twitch;
 using Xunit;
 
 // The stand-ins hold static state, so the tests run one at a time.
@@ -8,20 +9,27 @@ using Xunit;
 
 namespace Tests
 {
-    // A host in a new game folder, with cfg lines written before the plug-in loads.
+    // A host with the plug-in loaded, in a new game folder unless one is given, with cfg lines
+    // written before the plug-in loads (null keeps the file as it is).
     public sealed class Game : IDisposable
     {
         public readonly GameHost Host;
+        public TwitchServer Twitch => Host.Twitch;
+        private readonly bool ownsFolder, ownsTwitch;
 
-        public Game(string cfg = "")
+        public Game(string cfg = "", TwitchServer twitch = null, string folder = null)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "twitchdrones-" + Guid.NewGuid().ToString("N"));
-            Host = new GameHost(folder);
+            ownsFolder = folder == null;
+            ownsTwitch = twitch == null;
+            Host = new GameHost(folder ?? NewFolder(), twitch ?? NewTwitch());
             Directory.CreateDirectory(Host.ConfigPath);
-            File.WriteAllText(Path.Combine(Host.ConfigPath, "com.user.twitchdrones.cfg"), cfg);
+            if (cfg != null) File.WriteAllText(Path.Combine(Host.ConfigPath, "com.user.twitchdrones.cfg"), cfg);
             Host.Load();
             Host.Frame();
         }
+
+        public static string NewFolder() => Path.Combine(Path.GetTempPath(), "twitchdrones-" + Guid.NewGuid().ToString("N"));
+        public static TwitchServer NewTwitch() => new TwitchServer("testappclientid", "100200300", "streamer", "Streamer");
 
         public void Do(string command) => Assert.True(Host.Execute(command));
 
@@ -29,21 +37,36 @@ namespace Tests
         public void Expect(string text, float seconds = 5f) =>
             Assert.True(Host.WaitFor(() => Host.Output.Contains(text), seconds), "never saw: " + text + "\n" + Host.Output);
 
+        public void Until(Func<bool> condition, string what, float seconds = 5f) =>
+            Assert.True(Host.WaitFor(condition, seconds), "never happened: " + what + "\n" + Host.Output);
+
         // Waits for a dialog whose text starts so, and gives its whole line.
-        public string Dialog(string start)
+        public string Dialog(string start, float seconds = 5f)
         {
             string head = "[dialog] TwitchDrones: " + start;
-            Expect(head);
+            Expect(head, seconds);
             string output = Host.Output;
             int at = output.LastIndexOf(head);
             return output.Substring(at, output.IndexOf('\n', at) - at);
+        }
+
+        // The streamer presses Authorize and approves the code; then, if asked, turns the integration on.
+        public void Authorize(bool enable = true)
+        {
+            Do("press 5");
+            Until(() => Twitch.Approve(), "a code to approve");
+            Dialog("Twitch connected.");
+            if (!enable) return;
+            Do("toggle 1");
+            Expect("Subscribed to chat messages");
         }
 
         public void Dispose()
         {
             Host.Execute("quit");
             Host.Dispose();
-            Directory.Delete(Host.GameFolder, true);
+            if (ownsTwitch) Twitch.Dispose();
+            if (ownsFolder) Directory.Delete(Host.GameFolder, true);
         }
     }
 }

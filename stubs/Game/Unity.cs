@@ -139,13 +139,8 @@ namespace UnityEngine
     public static class Application
     {
         public static string persistentDataPath { get; set; } = ".";
-        // No browser here: the address is printed and kept.
-        public static string lastOpenedURL { get; private set; }
-        public static void OpenURL(string url)
-        {
-            lastOpenedURL = url;
-            System.Console.WriteLine("[browser] " + url);
-        }
+        // No browser here: the address is printed.
+        public static void OpenURL(string url) => System.Console.WriteLine("[browser] " + url);
     }
 
     public static class JsonUtility
