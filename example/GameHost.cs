@@ -137,6 +137,15 @@ namespace Example
                 case "channel":
                     foreach (var r in Twitch.Rewards)
                         Console.WriteLine("reward \"" + r.Title + "\" cost " + r.Cost + (r.Paused ? " paused" : " active"));
+                    foreach (var r in Twitch.Redemptions)
+                        Console.WriteLine("redemption: " + r.Viewer.Name + " \"" + r.Reward.Title + "\" " + r.Status);
+                    break;
+                case "redeem":
+                case "chat":
+                    string[] parts = rest.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length < 2) { Console.WriteLine("usage: " + words[0] + " LOGIN " + (words[0] == "chat" ? "TEXT" : "REWARD TITLE")); break; }
+                    if (words[0] == "chat") Twitch.Chat(parts[0], parts[1]);
+                    else Console.WriteLine(Twitch.Redeem(parts[0], parts[1]));
                     break;
                 case "expire":
                     Twitch.ExpireTokens();

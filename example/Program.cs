@@ -12,7 +12,7 @@ using var twitch = new TwitchServer("tdstandin0app0client0id000001", "100200300"
 using var host = new GameHost(folder, twitch);
 host.Load();
 Console.WriteLine("Commands: options, toggle N, press N, lang en|ru, run [dlc], menu, buy MASTER, screen, quit;\n" +
-                  "Twitch: approve, channel, expire, revoke, reconnect");
+                  "Twitch: approve, channel, expire, revoke, reconnect, redeem LOGIN REWARD TITLE, chat LOGIN TEXT");
 
 var typed = new BlockingCollection<string>();
 new Thread(() =>

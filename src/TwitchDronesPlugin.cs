@@ -778,6 +778,7 @@ namespace TwitchDrones
                 if (chatter == null) return; // список зрителей ещё не получен, подождём
 
                 seenMasters.Add(master);
+                usersWithDrone.Add(chatter.Id);
                 droneList.Add(new DroneEntry { Master = master, UserName = chatter.Name, UserId = chatter.Id });
                 body.baseNameToken = chatter.Name;
                 Logger.LogInfo(T("Дрон ", "Drone ") + masterName + T(" получил имя зрителя ", " was named after viewer ") + chatter.Name);

@@ -61,6 +61,23 @@ namespace Tests
             Expect("Subscribed to chat messages");
         }
 
+        // A viewer redeems a reward; gives the redemption's status once the plug-in has settled it.
+        public string Redeem(string login, string title)
+        {
+            Do("redeem " + login + " " + title);
+            int count = Twitch.Redemptions.Count;
+            Until(() => Twitch.Redemptions[count - 1].Status != "UNFULFILLED", login + "'s redemption settled");
+            return Twitch.Redemptions[count - 1].Status;
+        }
+
+        // What the last frame drew, as the screen command prints it.
+        public string Screen()
+        {
+            int before = Host.Output.Length;
+            Do("screen");
+            return Host.Output.Substring(before);
+        }
+
         public void Dispose()
         {
             Host.Execute("quit");

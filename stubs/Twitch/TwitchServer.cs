@@ -2,7 +2,8 @@
 // memory. It serves the OAuth device flow (/oauth2), the Helix calls the plug-in makes (/helix) and
 // EventSub over WebSocket (/ws), for one streamer account and one registered app client id. The
 // public methods are what the streamer and Twitch itself do: approve a code, expire or revoke
-// tokens, ask sessions to reconnect; and what the example and the tests read: the channel's rewards.
+// tokens, ask sessions to reconnect; what viewers do: redeem a reward, write in chat; and what the
+// example and the tests read: the channel's rewards and redemptions.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +22,8 @@ namespace Twitch
     public sealed class TwitchServer : IDisposable
     {
         public class Reward { public string Id, Title; public int Cost; public bool Paused; }
+        public class Viewer { public string Id, Login, Name; }
+        public class Redemption { public string Id, Status; public Reward Reward; public Viewer Viewer; }
 
         private class DeviceCode { public string UserCode, Scopes; public DateTime Expires; public bool Approved; }
         private class Token { public string Scopes; public DateTime Expires; }
@@ -34,6 +37,10 @@ namespace Twitch
         private readonly Dictionary<string, string> refreshTokens = new Dictionary<string, string>(); // refresh token → scopes
         private readonly List<Reward> rewards = new List<Reward>();
         private readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
+        private readonly Dictionary<string, Viewer> viewers = new Dictionary<string, Viewer>();
+        private readonly List<Viewer> inChat = new List<Viewer>();
+        private readonly List<Redemption> redemptions = new List<Redemption>();
+        private static readonly string[] emotes = { "Kappa", "PogChamp", "LUL", "BibleThump", "HeyGuys" };
 
         public readonly string ClientId, UserId, Login, DisplayName;
         public readonly string Url;
@@ -119,6 +126,76 @@ namespace Twitch
                 rewards.Add(reward);
                 return reward;
             }
+        }
+
+        // ---- What viewers do ----
+
+        // A viewer is made when first named.
+        private Viewer ViewerNamed(string login)
+        {
+            login = login.ToLowerInvariant();
+            if (!viewers.TryGetValue(login, out var viewer))
+                viewers[login] = viewer = new Viewer { Id = (500001 + viewers.Count).ToString(), Login = login, Name = char.ToUpperInvariant(login[0]) + login.Substring(1) };
+            return viewer;
+        }
+
+        // What the viewer is told: an unknown or paused reward is refused.
+        public string Redeem(string login, string title)
+        {
+            lock (gate)
+            {
+                var viewer = ViewerNamed(login);
+                var reward = rewards.FirstOrDefault(r => string.Equals(r.Title, title, StringComparison.OrdinalIgnoreCase));
+                if (reward == null) return "There is no reward \"" + title + "\" on this channel.";
+                if (reward.Paused) return "\"" + reward.Title + "\" is paused right now.";
+                var redemption = new Redemption { Id = Guid.NewGuid().ToString(), Status = "UNFULFILLED", Reward = reward, Viewer = viewer };
+                redemptions.Add(redemption);
+                Notify("channel.channel_points_custom_reward_redemption.add", new
+                {
+                    id = redemption.Id, broadcaster_user_id = UserId, broadcaster_user_login = Login, broadcaster_user_name = DisplayName,
+                    user_id = viewer.Id, user_login = viewer.Login, user_name = viewer.Name, user_input = "", status = "unfulfilled",
+                    reward = new { id = reward.Id, title = reward.Title, cost = reward.Cost, prompt = "" }, redeemed_at = DateTime.UtcNow.ToString("o")
+                });
+                return viewer.Name + " redeemed \"" + reward.Title + "\" for " + reward.Cost + " points.";
+            }
+        }
+
+        // A chat line: a word "@login" is a mention, a known emote name an emote, the rest text.
+        // A viewer who chats is in the chat from then on.
+        public void Chat(string login, string text)
+        {
+            lock (gate)
+            {
+                var viewer = ViewerNamed(login);
+                if (!inChat.Contains(viewer)) inChat.Add(viewer);
+                var fragments = new List<Dictionary<string, string>>();
+                foreach (string word in text.Split(' '))
+                {
+                    string type = word.Length > 1 && word[0] == '@' ? "mention" : emotes.Contains(word) ? "emote" : "text";
+                    var last = fragments.LastOrDefault();
+                    if (type == "text" && last != null && last["type"] == "text") last["text"] += word + " ";
+                    else fragments.Add(new Dictionary<string, string> { ["type"] = type, ["text"] = type == "text" ? word + " " : word });
+                    if (type != "text") fragments.Add(new Dictionary<string, string> { ["type"] = "text", ["text"] = " " });
+                }
+                Notify("channel.chat.message", new
+                {
+                    broadcaster_user_id = UserId, broadcaster_user_login = Login, broadcaster_user_name = DisplayName,
+                    chatter_user_id = viewer.Id, chatter_user_login = viewer.Login, chatter_user_name = viewer.Name, message_id = NewId(),
+                    message = new { text, fragments }, message_type = "text"
+                });
+            }
+        }
+
+        public List<Redemption> Redemptions
+        {
+            get { lock (gate) return redemptions.Select(r => new Redemption { Id = r.Id, Status = r.Status, Reward = r.Reward, Viewer = r.Viewer }).ToList(); }
+        }
+
+        private void Notify(string type, object ev)
+        {
+            foreach (var s in sessions.Values)
+                if (s.Types.Contains(type))
+                    Send(s, "notification", type, new { subscription = new { id = NewId(), status = "enabled", type, version = "1" }, @event = ev });
         }
 
         // ---- HTTP ----
@@ -253,6 +330,24 @@ namespace Twitch
                     return (200, new { data = new[] { Describe(reward) } });
                 }
                 if (method == "DELETE") { rewards.Remove(reward); return (204, null); }
+            }
+
+            if (call == "channel_points/custom_rewards/redemptions" && method == "PATCH")
+            {
+                if (query["broadcaster_id"] != UserId) return Error(403, "The ID in broadcaster_id must match the user ID found in the request's OAuth token.");
+                var redemption = redemptions.FirstOrDefault(r => r.Id == query["id"] && r.Reward.Id == query["reward_id"]);
+                if (redemption == null) return Error(404, "Not Found");
+                string status = JsonDocument.Parse(body).RootElement.GetProperty("status").GetString();
+                if (redemption.Status != "UNFULFILLED" || (status != "FULFILLED" && status != "CANCELED")) return Error(400, "Bad Request");
+                redemption.Status = status;
+                return (200, new { data = new[] { new { id = redemption.Id, user_id = redemption.Viewer.Id, user_name = redemption.Viewer.Name, status } } });
+            }
+
+            if (call == "chat/chatters" && method == "GET")
+            {
+                if (query["broadcaster_id"] != UserId || query["moderator_id"] != UserId) return Error(403, "The ID in moderator_id must match the user ID in the access token.");
+                var everyone = new[] { new Viewer { Id = UserId, Login = Login, Name = DisplayName } }.Concat(inChat);
+                return (200, new { data = everyone.Select(v => new { user_id = v.Id, user_login = v.Login, user_name = v.Name }).ToArray(), pagination = new { }, total = inChat.Count + 1 });
             }
 
             if (call == "eventsub/subscriptions" && method == "POST")
