@@ -86,9 +86,9 @@ namespace TwitchDrones
             clientId = Config.Bind("Twitch", "ClientId", DefaultClientId,
                 T("Client ID приложения с dev.twitch.tv",
                   "Client ID of your app from dev.twitch.tv")).Value.Trim();
-            authUrl = Config.Bind("Twitch", "AuthUrl", authUrl + "",
+            authUrl = Config.Bind("Twitch", "AuthUrl", "https://id.twitch.tv/oauth2",
                 T("Адрес сервера авторизации Twitch", "Address of the Twitch authorization server")).Value.Trim();
-            apiUrl = Config.Bind("Twitch", "ApiUrl", apiUrl + "",
+            apiUrl = Config.Bind("Twitch", "ApiUrl", "https://api.twitch.tv/helix",
                 T("Адрес Twitch API (Helix)", "Address of the Twitch API (Helix)")).Value.Trim();
             eventSubUrl = Config.Bind("Twitch", "EventSubUrl", "wss://eventsub.wss.twitch.tv/ws",
                 T("Адрес Twitch EventSub (WebSocket)", "Address of Twitch EventSub (WebSocket)")).Value.Trim();
