@@ -221,10 +221,9 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private readonly Color[] pixels;
-        private readonly int width;
-        public Texture2D(int width, int height) { this.width = width; pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
+        // No renderer reads the pixels, so none are kept.
+        public Texture2D(int width, int height) { }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 

@@ -168,14 +168,19 @@ namespace Twitch
             {
                 var viewer = ViewerNamed(login);
                 if (!inChat.Contains(viewer)) inChat.Add(viewer);
+                // The fragments' texts join to the whole line; neighbouring text runs are one fragment.
                 var fragments = new List<Dictionary<string, string>>();
-                foreach (string word in text.Split(' '))
+                void Add(string type, string piece)
                 {
-                    string type = word.Length > 1 && word[0] == '@' ? "mention" : emotes.Contains(word) ? "emote" : "text";
                     var last = fragments.LastOrDefault();
-                    if (type == "text" && last != null && last["type"] == "text") last["text"] += word + " ";
-                    else fragments.Add(new Dictionary<string, string> { ["type"] = type, ["text"] = type == "text" ? word + " " : word });
-                    if (type != "text") fragments.Add(new Dictionary<string, string> { ["type"] = "text", ["text"] = " " });
+                    if (type == "text" && last != null && last["type"] == "text") last["text"] += piece;
+                    else fragments.Add(new Dictionary<string, string> { ["type"] = type, ["text"] = piece });
+                }
+                string[] words = text.Split(' ');
+                for (int i = 0; i < words.Length; i++)
+                {
+                    if (i > 0) Add("text", " ");
+                    Add(words[i].Length > 1 && words[i][0] == '@' ? "mention" : emotes.Contains(words[i]) ? "emote" : "text", words[i]);
                 }
                 Notify("channel.chat.message", new
                 {
