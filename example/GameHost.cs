@@ -179,7 +179,7 @@ namespace Example
         private static string Describe(BaseOption option)
         {
             if (option is CheckBoxOption box)
-                return "[" + (box.entry.Value ? "x" : " ") + "] " + box.entry.Section + ": " + box.entry.Key;
+                return "[" + (box.entry.Value ? "x" : " ") + "] " + box.entry.Section + ": " + box.name;
             var button = (GenericButtonOption)option;
             return "(" + button.buttonText + ") " + button.category + ": " + button.name + " - " + button.description;
         }

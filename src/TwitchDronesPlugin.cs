@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using RiskOfOptions;
 using RiskOfOptions.Options;
+using RiskOfOptions.OptionConfigs;
 using System;
 using System.Text.RegularExpressions;
 using System.Collections.Concurrent;
@@ -92,16 +93,15 @@ namespace TwitchDrones
                 T("Адрес Twitch API (Helix)", "Address of the Twitch API (Helix)")).Value.Trim();
             eventSubUrl = Config.Bind("Twitch", "EventSubUrl", "wss://eventsub.wss.twitch.tv/ws",
                 T("Адрес Twitch EventSub (WebSocket)", "Address of Twitch EventSub (WebSocket)")).Value.Trim();
-            enabledEntry = Config.Bind("Twitch",
-                T("Включить интеграцию с Twitch", "Enable Twitch integration"), false,
+            // Keys do not depend on the language, so a choice holds when the game language changes;
+            // the menu shows the names in the game's language (SetupMenu).
+            enabledEntry = Config.Bind("Twitch", "Enable Twitch integration", false,
                 T("Включено: мод создаёт награды на канале и слушает покупки. Выключено: награды удаляются с канала.",
                   "On: the mod creates rewards on your channel and listens for redemptions. Off: rewards are removed from the channel."));
-            removeOnExitEntry = Config.Bind("Twitch",
-                T("Удалять награды при выходе из игры", "Remove rewards on game exit"), true,
+            removeOnExitEntry = Config.Bind("Twitch", "Remove rewards on game exit", true,
                 T("Чтобы зрители не тратили баллы, пока игра закрыта. При следующем запуске награды создадутся заново.",
                   "So viewers do not spend points while the game is closed. Rewards are created again on the next launch."));
-            pauseOutsideRunEntry = Config.Bind("Twitch",
-                T("Ставить награды на паузу вне забега", "Pause rewards outside a run"), true,
+            pauseOutsideRunEntry = Config.Bind("Twitch", "Pause rewards outside a run", true,
                 T("Когда ты в меню или лобби, награды на канале стоят на паузе, чтобы зрители не тратили баллы зря.",
                   "While you are in the menu or lobby, rewards on the channel are paused so viewers do not waste points."));
 
@@ -111,8 +111,7 @@ namespace TwitchDrones
                 T("Дальше этого расстояния (в метрах) подпись не показывается",
                   "Names farther than this distance (in meters) are hidden"));
 
-            showMessagesEntry = Config.Bind("Messages",
-                T("Показывать сообщения чатеров", "Show chat messages"), true,
+            showMessagesEntry = Config.Bind("Messages", "Show chat messages", true,
                 T("Сообщения владельца дрона из чата Twitch показываются над его дроном.",
                   "Messages from the drone owner in Twitch chat are shown above their drone."));
             ignoreCommandsEntry = Config.Bind("Messages", "IgnoreCommands", true,
@@ -167,10 +166,14 @@ namespace TwitchDrones
 
         private void SetupMenu()
         {
-            ModSettingsManager.AddOption(new CheckBoxOption(enabledEntry));
-            ModSettingsManager.AddOption(new CheckBoxOption(removeOnExitEntry));
-            ModSettingsManager.AddOption(new CheckBoxOption(pauseOutsideRunEntry));
-            ModSettingsManager.AddOption(new CheckBoxOption(showMessagesEntry));
+            ModSettingsManager.AddOption(new CheckBoxOption(enabledEntry,
+                new CheckBoxConfig { name = T("Включить интеграцию с Twitch", "Enable Twitch integration") }));
+            ModSettingsManager.AddOption(new CheckBoxOption(removeOnExitEntry,
+                new CheckBoxConfig { name = T("Удалять награды при выходе из игры", "Remove rewards on game exit") }));
+            ModSettingsManager.AddOption(new CheckBoxOption(pauseOutsideRunEntry,
+                new CheckBoxConfig { name = T("Ставить награды на паузу вне забега", "Pause rewards outside a run") }));
+            ModSettingsManager.AddOption(new CheckBoxOption(showMessagesEntry,
+                new CheckBoxConfig { name = T("Показывать сообщения чатеров", "Show chat messages") }));
 
             ModSettingsManager.AddOption(new GenericButtonOption(
                 T("Авторизация", "Authorization"), "Twitch",
@@ -1314,9 +1317,8 @@ namespace TwitchDrones
                 try
                 {
                     SetRewardsPaused(want == 1);
-                    // This is recorded only after all PATCH calls return, including ones that
-                    // failed individually inside SetRewardsPaused. A single reward that failed to
-                    // pause is therefore not retried until the wanted state changes again.
+                    // This is recorded only when every PATCH succeeded. A failed one throws, and
+                    // the change is tried again 10 s later.
                     pauseState = want;
                 }
                 catch (Exception e)
@@ -1335,8 +1337,9 @@ namespace TwitchDrones
         // и убирает с экрана зрителя. Обёрнуто через Task.Run снаружи, так как идёт нескользько запросов к Twitch.
         private void SetRewardsPaused(bool paused)
         {
-            // Errors are caught per reward, so one failing PATCH does not stop the rest, and no
-            // exception reaches the caller for them.
+            // Errors are caught per reward, so one failing PATCH does not stop the rest; the last
+            // one is then thrown to the caller, which tries again.
+            Exception failed = null;
             foreach (string id in rewardIds.Values)
             {
                 try
@@ -1347,8 +1350,10 @@ namespace TwitchDrones
                 catch (Exception e)
                 {
                     Logger.LogWarning(T("Не удалось поставить паузу награде: ", "Failed to pause a reward: ") + e.Message);
+                    failed = e;
                 }
             }
+            if (failed != null) throw failed;
             Logger.LogInfo(paused ? T("Награды на паузе (ты не в забеге)", "Rewards paused (you are not in a run)") : T("Награды снова активны", "Rewards active again"));
         }
 

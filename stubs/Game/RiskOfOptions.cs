@@ -1,7 +1,9 @@
-// Stand-in for the settings mod RiskOfOptions (RiskOfOptions, RiskOfOptions.Options): the manager
-// keeps the options so the host can list them, flip a checkbox and press a button. No menu is drawn.
+// Stand-in for the settings mod RiskOfOptions (RiskOfOptions, RiskOfOptions.Options,
+// RiskOfOptions.OptionConfigs): the manager keeps the options so the host can list them, flip a
+// checkbox and press a button. No menu is drawn.
 using System.Collections.Generic;
 using BepInEx.Configuration;
+using RiskOfOptions.OptionConfigs;
 using RiskOfOptions.Options;
 using UnityEngine.Events;
 
@@ -18,11 +20,17 @@ namespace RiskOfOptions.Options
 {
     public abstract class BaseOption { }
 
-    // Flipping it sets the entry's Value.
+    // Flipping it sets the entry's Value. The menu shows the config's name, else the entry's key.
     public class CheckBoxOption : BaseOption
     {
         public readonly ConfigEntry<bool> entry;
-        public CheckBoxOption(ConfigEntry<bool> configEntry) { entry = configEntry; }
+        public readonly string name;
+
+        public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config)
+        {
+            entry = configEntry;
+            name = string.IsNullOrEmpty(config.name) ? configEntry.Key : config.name;
+        }
     }
 
     public class GenericButtonOption : BaseOption
@@ -38,5 +46,13 @@ namespace RiskOfOptions.Options
             this.buttonText = buttonText;
             this.onButtonPressed = onButtonPressed;
         }
+    }
+}
+
+namespace RiskOfOptions.OptionConfigs
+{
+    public class CheckBoxConfig
+    {
+        public string name = "";
     }
 }
