@@ -20,7 +20,7 @@ namespace RiskOfOptions.Options
 {
     public abstract class BaseOption { }
 
-    // Flipping it sets the entry's Value. The menu shows the config's name, else the entry's key.
+    // Flipping it sets the entry's Value. The menu shows the config's name.
     public class CheckBoxOption : BaseOption
     {
         public readonly ConfigEntry<bool> entry;
@@ -29,7 +29,7 @@ namespace RiskOfOptions.Options
         public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config)
         {
             entry = configEntry;
-            name = string.IsNullOrEmpty(config.name) ? configEntry.Key : config.name;
+            name = config.name;
         }
     }
 
