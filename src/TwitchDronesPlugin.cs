@@ -547,13 +547,13 @@ namespace TwitchDrones
                 if (body == null) continue;
 
                 Vector3 worldPos = body.transform.position + Vector3.up * 1.8f; // чуть выше центра дрона
-                Vector3 s = cam.WorldToScreenPoint(worldPos);
+                Vector3 screenPos = cam.WorldToScreenPoint(worldPos);
                 // z is the distance in front of the camera. Points behind it (z ≤ 0) or beyond
                 // MaxDistance are skipped.
-                if (s.z <= 0f || s.z > nameDistanceEntry.Value) continue;
+                if (screenPos.z <= 0f || screenPos.z > nameDistanceEntry.Value) continue;
                 // Screen space counts y from the bottom, IMGUI from the top, so y is flipped.
-                float guiY = Screen.height - s.y;
-                var nameRect = new Rect(s.x - 150f, guiY - 15f, 300f, 30f);
+                float guiY = Screen.height - screenPos.y;
+                var nameRect = new Rect(screenPos.x - 150f, guiY - 15f, 300f, 30f);
                 GUI.Label(new Rect(nameRect.x + 1.5f, nameRect.y + 1.5f, nameRect.width, nameRect.height), d.UserName, shadowStyle);
                 GUI.Label(nameRect, d.UserName, nameStyle);
 
@@ -733,8 +733,8 @@ namespace TwitchDrones
             foreach (var d in droneList) used.Add(d.UserName);
             // Names are compared case-insensitively against names already shown, so two drones
             // carry the same name only when no unused name is left.
-            var difName = free.FindAll(c => !used.Contains(c.Name));
-            var pick = difName.Count > 0 ? difName : free;
+            var unusedNames = free.FindAll(c => !used.Contains(c.Name));
+            var pick = unusedNames.Count > 0 ? unusedNames : free;
             return pick[UnityEngine.Random.Range(0, pick.Count)];
         }
 
