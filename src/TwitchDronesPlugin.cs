@@ -1114,8 +1114,7 @@ namespace TwitchDrones
                             ms.Write(buffer, 0, result.Count);
                         } while (!result.EndOfMessage);
                         string text = Encoding.UTF8.GetString(ms.ToArray());
-                        bool reconnect = HandleMessage(text);
-                        if (reconnect) return; // старый сокет закроем сами
+                        if (HandleMessage(text)) return; // старый сокет закроем сами
                     }
                 }
             }
@@ -1194,8 +1193,7 @@ namespace TwitchDrones
             // affect lines already queued.
             if (ignoreCommandsEntry.Value && msg.StartsWith("!")) return;
 
-            var line = new ChatLine { UserId = userMatch.Groups[1].Value, Text = msg };
-            chatLines.Enqueue(line);
+            chatLines.Enqueue(new ChatLine { UserId = userMatch.Groups[1].Value, Text = msg });
         }
 
         // Создаёт подписки на покупки наград и на сообщения чата.
@@ -1249,7 +1247,6 @@ namespace TwitchDrones
         {
             if (rewardsEnsured) return;
             string list; // список наград канала
-            Dictionary<string, string> existing;
             try
             {
                 list = HttpRequest("GET", apiUrl + "/channel_points/custom_rewards?broadcaster_id=" + broadcasterId, null);
@@ -1259,7 +1256,7 @@ namespace TwitchDrones
                 Logger.LogWarning(T("Не удалось получить список наград: ", "Failed to get the reward list: ") + e.Message);
                 return;
             }
-            existing = ParseRewardList(list);
+            var existing = ParseRewardList(list);
 
             foreach (var r in rewards)
             {
