@@ -422,7 +422,7 @@ namespace TwitchDrones
                 scanTimer = 1f;
                 // The language is re-read each second, so text picked by T follows a change made
                 // after loading.
-                isRussian = DetectRussian(); // можно смениить язык уже после загрузки
+                isRussian = DetectRussian(); // можно сменить язык уже после загрузки
                 ScanTeamDrones();
                 UpdatePause();
             }
@@ -653,7 +653,7 @@ namespace TwitchDrones
             return false;
         }
 
-        // Список масторов дронов из MasterCatalog (если checkExpansion, отбрасывает
+        // Список мастеров дронов из MasterCatalog (если checkExpansion, отбрасывает
         // дронов из выключенных DLC). В excluded складывает отсеянных (если передан).
         private List<GameObject> BuildPool(bool checkExpansion, List<string> excluded)
         {
@@ -1331,7 +1331,7 @@ namespace TwitchDrones
         }
 
         // Меняет состояние всех наших наград (is_paused), пока награда на паузе Twitch её не дает купить
-        // и убирает с экрана зрителя. Обёрнуто через Task.Run снаружи, так как идёт нескользько запросов к Twitch.
+        // и убирает с экрана зрителя. Обёрнуто через Task.Run снаружи, так как идёт несколько запросов к Twitch.
         private void SetRewardsPaused(bool paused)
         {
             // Errors are caught per reward, so one failing PATCH does not stop the rest; the last
